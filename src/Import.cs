@@ -33,7 +33,7 @@ namespace LegalRedaction
                 // other types the stream is null and the original file is used.
                 using var converted = ext == ".msg" ? await OfficeImport.Message(path, receipt) : null;
                 Stream source = converted ?? file;
-                using var mime = new MimeKit.MimeParser(source, ext == ".mbox" ? MimeKit.MimeFormat.Mbox : MimeKit.MimeFormat.Entity);
+                var mime = new MimeKit.MimeParser(source, ext == ".mbox" ? MimeKit.MimeFormat.Mbox : MimeKit.MimeFormat.Entity);
                 while (!mime.IsEndOfStream)
                 {
                     using var msg = await mime.ParseMessageAsync();

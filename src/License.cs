@@ -18,7 +18,7 @@ namespace LegalRedaction
         private record Envelope(string PayloadBase64, string SignatureBase64);
 
         private const string PublicKey = "8rl8hBFF2Vvb/XWkKnocUm5IGEhGyRtBFYBn2+CQ/p4=";
-        private static readonly string PathName = Path.Combine(Environment.GetFolderPath(
+        internal static readonly string PathName = Path.Combine(Environment.GetFolderPath(
             Environment.SpecialFolder.LocalApplicationData), "Harborline Apps", "Legal Redaction", "license.txt");
         private static readonly JsonSerializerOptions Json = new() { PropertyNameCaseInsensitive = true };
 

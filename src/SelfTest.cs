@@ -25,8 +25,8 @@ internal static class SelfTest
 
             // Word/DOCX extraction and native intake
             string office = Path.Combine(root, "ReviewFixture.docx");
-            await using (Stream source = typeof(SelfTest).Assembly.GetManifestResourceStream("LegalRedaction.ReviewFixture.docx")!)
-            await using (FileStream output = FileDocument.Create(office)) source.CopyTo(output);
+            using (Stream source = typeof(SelfTest).Assembly.GetManifestResourceStream("LegalRedaction.ReviewFixture.docx")!)
+            using (FileStream output = FileDocument.Create(office)) source.CopyTo(output);
             OfficeImport.Document documentText = await OfficeImport.Read(office);
             // Hidden Word text must be dropped while visible text is kept.
             Check(documentText.Body.Contains("Visible testimony") && !documentText.Body.Contains("Unpublished"),
@@ -84,8 +84,8 @@ internal static class SelfTest
 
             // The embedded test image proves native photo processing.
             string imagePath = Path.Combine(root, "Photo.jpg");
-            await using (Stream image = typeof(SelfTest).Assembly.GetManifestResourceStream("LegalRedaction.Photo.jpg")!)
-            await using (FileStream output = FileDocument.Create(imagePath)) image.CopyTo(output);
+            using (Stream image = typeof(SelfTest).Assembly.GetManifestResourceStream("LegalRedaction.Photo.jpg")!)
+            using (FileStream output = FileDocument.Create(imagePath)) image.CopyTo(output);
             Exhibit photo = (await Import.FileAsync(session, imagePath, _ => { })).Single();
             Check(photo.Findings.Any(f => f.PhotoBlur && f.Category == "Face"), "On-device face detection");
             Check(photo.Findings.Any(f => f.PhotoBlur && f.Category == "Possible license plate"), "Photo plate proposal");
@@ -222,8 +222,8 @@ internal static class SelfTest
                 Check(unsignedKeyRejected, "Unsigned license rejected");
 
                 string geometryPath = Path.Combine(root, "Geometry.pdf");
-                await using (Stream source = typeof(SelfTest).Assembly.GetManifestResourceStream("LegalRedaction.Fixtures.Geometry.pdf")!)
-                await using (FileStream target = FileDocument.Create(geometryPath)) source.CopyTo(target);
+                using (Stream source = typeof(SelfTest).Assembly.GetManifestResourceStream("LegalRedaction.Fixtures.Geometry.pdf")!)
+                using (FileStream target = FileDocument.Create(geometryPath)) source.CopyTo(target);
                 using (var geometrySession = new Session())
                 {
                     imported = await Import.FileAsync(geometrySession, geometryPath, _ => { });
@@ -262,8 +262,8 @@ internal static class SelfTest
                 }
                 // Existing sample detection
                 string sample = Path.Combine(root, "Sample.pdf");
-                await using (Stream source = typeof(SelfTest).Assembly.GetManifestResourceStream("LegalRedaction.Fixtures.Sample.pdf")!)
-                await using (FileStream target = FileDocument.Create(sample)) source.CopyTo(target);
+                using (Stream source = typeof(SelfTest).Assembly.GetManifestResourceStream("LegalRedaction.Fixtures.Sample.pdf")!)
+                using (FileStream target = FileDocument.Create(sample)) source.CopyTo(target);
                 Exhibit detected = (await Import.FileAsync(session, sample, _ => { })).Single();
                 string[] required = ["Phone", "Privilege", "SSN", "Email", "Signature"];
                 foreach (string category in required)
@@ -283,9 +283,9 @@ internal static class SelfTest
     private static async Task VerifyEmployerIds(Session session, string root, Action<bool, string> check)
     {
         string pdfPath = Path.Combine(root, "EmployerIdNotice.pdf");
-        await using (Stream? source = typeof(SelfTest).Assembly.GetManifestResourceStream(
+        using (Stream? source = typeof(SelfTest).Assembly.GetManifestResourceStream(
             "LegalRedaction.EmployerIdNotice.pdf"))
-        await using (FileStream output = FileDocument.Create(pdfPath))
+        using (FileStream output = FileDocument.Create(pdfPath))
             source!.CopyTo(output);
         Exhibit pdf = (await Import.FileAsync(session, pdfPath, _ => { })).Single();
         // The first page's rendered raster is imported as an image, so the same expectations cover
@@ -321,9 +321,9 @@ internal static class SelfTest
     private static async Task VerifyRepeatedNameFields(Session session, string root, Action<bool, string> check)
     {
         string path = Path.Combine(root, "ScannedNameFields.pdf");
-        await using (Stream? source = typeof(SelfTest).Assembly.GetManifestResourceStream(
+        using (Stream? source = typeof(SelfTest).Assembly.GetManifestResourceStream(
             "LegalRedaction.ScannedNameFields.pdf"))
-        await using (FileStream output = FileDocument.Create(path))
+        using (FileStream output = FileDocument.Create(path))
             source!.CopyTo(output);
         Exhibit scanned = (await Import.FileAsync(session, path, _ => { })).Single();
         List<Finding> names = scanned.Findings.Where(f => f.Category == "Person name").ToList();

@@ -41,7 +41,7 @@ sealed partial class Workbench
         updating = true; exhibits.BeginUpdate(); exhibits.Items.Clear(); exhibits.Items.AddRange([.. session.Matter.Exhibits]);
         if (exhibits.Items.Count > 0) exhibits.SelectedIndex = Math.Max(0, select == null ? 0 : exhibits.Items.IndexOf(select));
         exhibits.EndUpdate(); preset.SelectedItem = session.Matter.Preset; updating = false;
-        exhibitCount.Text = $"{exhibits.Items.Count} in this matter"; welcome.Visible = exhibits.Items.Count == 0; workspace.Visible = !welcome.Visible; headerActions.Visible = !welcome.Visible;
+        exhibitCount.Text = $"{exhibits.Items.Count} in this matter"; welcome.Visible = exhibits.Items.Count == 0; workspace.Visible = headerActions.Visible = exhibits.Items.Count > 0;
         // The list is filled under updating, so its change handler did not run. The page reset and
         // RefreshDoc are called here so the view is rebuilt exactly once.
         page = 0; RefreshDoc(); UpdateTitle();
@@ -212,7 +212,7 @@ sealed partial class Workbench
         if (value == null) return;
         // Splitting on both '\r' and '\n' with empty entries removed handles CRLF text. Duplicates
         // that differ only in case are dropped.
-        session.Matter.Watchlist = value.Split(['\n', '\r'], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+        session.Matter.Watchlist = value.Split(['\n', '\r'], StringSplitOptions.RemoveEmptyEntries).Select(s => s.Trim()).Where(s => s.Length > 0).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
         foreach (Exhibit document in session.Matter.Exhibits)
         {
             // Only pending watchlist findings are replaced. Decided ones stay, and the check below
@@ -245,7 +245,7 @@ sealed partial class Workbench
     }
     void AddFolder()
     {
-        using FolderBrowserDialog dialog = new() { Description = "Add exhibits from a folder", UseDescriptionForTitle = true };
+        using FolderBrowserDialog dialog = new() { Description = "Add exhibits from a folder" };
         if (dialog.ShowDialog(this) == DialogResult.OK) OpenPaths([dialog.SelectedPath]);
     }
     async void OpenPaths(string[] paths)
@@ -271,6 +271,7 @@ sealed partial class Workbench
                 }
             });
             DuplicateReview.Inherit(session.Matter.Exhibits, docs);
+            session.Matter.Exhibits.AddRange(docs);
             HashSet<string> imported = rows.Where(r => r.Outcome == "Imported").Select(r => r.Path).ToHashSet(StringComparer.OrdinalIgnoreCase);
             for (int i = 0; i < session.Matter.Intake.Count; i++)
             {
@@ -348,12 +349,12 @@ sealed partial class Workbench
         // so the name words must start with a capital. Each line's words are joined with spaces
         // before matching.
         IEnumerable<string> possibleNames = session.Matter.Exhibits.SelectMany(doc => doc.Pages).SelectMany(p => p.Lines)
-            .SelectMany(line => Regex.Matches(string.Join(" ", line.Select(w => w.Text)), @"(?i:\bminor(?: child)?(?:'s)?(?: name)?\s*[:=]\s*)([A-Z][a-z'’-]+(?: [A-Z][a-z'’-]+){1,3})").Select(match => match.Groups[1].Value))
+            .SelectMany(line => Regex.Matches(string.Join(" ", line.Select(w => w.Text)), @"(?i:\bminor(?: child)?(?:'s)?(?: name)?\s*[:=]\s*)([A-Z][a-z'’-]+(?: [A-Z][a-z'’-]+){1,3})").Cast<Match>().Select(match => match.Groups[1].Value))
             .Distinct(StringComparer.OrdinalIgnoreCase);
         string? confirmed = Dialogs.Input(this, "Court Filing Mode · Federal Rule 5.2", "Confirm known minors below. Apply approves masks for identifiers, dates and these names. Existing approved boxes stay in place.", string.Join(Environment.NewLine, possibleNames), multiline: true);
         if (confirmed == null) return;
-        // Split on '\n' only; TrimEntries strips the '\r' left by CRLF line ends.
-        string[] terms = confirmed.Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+        // Split on '\n' only; trimming strips the '\r' left by CRLF line ends.
+        string[] terms = confirmed.Split('\n').Select(s => s.Trim()).Where(s => s.Length > 0).ToArray();
         Checkpoint([.. session.Matter.Exhibits]);
         int applied = 0;
         foreach (Exhibit doc in session.Matter.Exhibits)
@@ -386,7 +387,7 @@ sealed partial class Workbench
         }
         else
         {
-            using FolderBrowserDialog dialog = new() { Description = "Select the outgoing delivery folder", UseDescriptionForTitle = true };
+            using FolderBrowserDialog dialog = new() { Description = "Select the outgoing delivery folder" };
             if (dialog.ShowDialog(this) != DialogResult.OK) return;
             path = dialog.SelectedPath;
         }
@@ -486,7 +487,7 @@ sealed partial class Workbench
         List<Finding> candidates = session.Matter.Exhibits.Where(d => d.Privilege != "Withhold in full").SelectMany(d => d.Findings).ToList();
         ExportOptions? options = Dialogs.Export(this, candidates.Count(f => f.Status == Decision.Approved), candidates.Count(f => f.Status == Decision.Pending), License.Installed() == null);
         if (options == null) return;
-        using FolderBrowserDialog dialog = new() { Description = "Choose a parent folder for the production package", UseDescriptionForTitle = true };
+        using FolderBrowserDialog dialog = new() { Description = "Choose a parent folder for the production package" };
         if (dialog.ShowDialog(this) != DialogResult.OK) return;
         await Run("Preparing export…", async progress =>
         {

@@ -4,7 +4,7 @@ namespace LegalRedaction;
 internal static class Detection
 {
     internal static readonly Dictionary<string, IReadOnlyCollection<string>> Presets = new() { ["All categories"] = new string[0], ["Public records"] = new string[0] };
-    internal static List<Finding> Scan(Exhibit doc, Matter matter) => throw new NotImplementedException();
-    internal static IEnumerable<Finding> Term(Exhibit doc, string term) => throw new NotImplementedException();
-    internal static bool Luhn(string number) => throw new NotImplementedException();
+    internal static List<Finding> Scan(Exhibit doc, Matter matter) => new();
+    internal static IEnumerable<Finding> Term(Exhibit doc, string term) => [];
+    internal static bool Luhn(string number) => false;
 }

@@ -8,8 +8,7 @@ public class DuplicateReviewTests
         using var session = new Session();
         var pdf = Pdfs.Write(session.Root, "Record.pdf", ["Record 123-45-6789"], ["Second page"]);
         var first = (await Import.FileAsync(session, pdf, _ => { })).Single();
-        var ssn = Pdfs.Over(first, 0, "123-45-6789") with { Status = Decision.Pending };
-        first.Findings.Add(ssn);
+        var ssn = first.Findings.Single(f => f.Category == "SSN");
         first.Findings.Add(new Finding(1, new Box(0.1, 0.1, 0.3, 0.1), "Manual box", "", Decision.Approved));
         var second = (await Import.FileAsync(session, pdf, _ => { })).Single();
         Assert.True(DuplicateReview.Same(first, second));

@@ -24,10 +24,10 @@ public class PartialTests
         using var session = new Session();
         var pdf = Pdfs.Write(session.Root, "Record.pdf", ["Record 123-45-6789", "Account 555-0100 closed", "Keep this paragraph"]);
         var doc = (await Import.FileAsync(session, pdf, _ => { })).Single();
-        var ssn = Pdfs.Over(doc, 0, "123-45-6789") with { Treatment = Treatment.LastFour };
+        var ssn = doc.Findings.Single(f => f.Category == "SSN") with { Status = Decision.Approved, Treatment = Treatment.LastFour };
         var labelled = Pdfs.Over(doc, 0, "555-0100", "Manual box") with { Term = "", ReasonLabel = "PII" };
         var plain = new Finding(0, new Box(0.5, 0.8, 0.2, 0.05), "Manual box", "", Decision.Approved);
-        doc.Findings.AddRange([ssn, labelled, plain]);
+        doc.Findings = [ssn, labelled, plain];
         session.Matter.Exhibits.Add(doc);
         var output = await Production.Export(session, session.Root, new ExportOptions("T", 1, false, false), _ => { });
 
@@ -50,9 +50,9 @@ public class PartialTests
         using var session = new Session();
         var pdf = Pdfs.Write(session.Root, "Record.pdf", ["Record 123-45-6789"]);
         var doc = (await Import.FileAsync(session, pdf, _ => { })).Single();
-        var ssn = Pdfs.Over(doc, 0, "123-45-6789") with { Treatment = Treatment.LastFour };
+        var ssn = doc.Findings.Single(f => f.Category == "SSN") with { Status = Decision.Approved, Treatment = Treatment.LastFour };
         var cover = new Finding(0, ssn.Box with { X = ssn.Box.X - 0.02 }, "Manual box", "", Decision.Approved);
-        doc.Findings.AddRange([ssn, cover]);
+        doc.Findings = [ssn, cover];
         session.Matter.Exhibits.Add(doc);
         Assert.Null(Partial.VisibleToken(ssn, doc.Findings));
         await Production.Export(session, session.Root, new ExportOptions("T", 1, false, false), _ => { });

@@ -14,7 +14,7 @@ public class ProductionTests
         using var session = new Session();
         var pdf = Pdfs.Write(session.Root, "Record.pdf", ["Witness record 123-45-6789"], ["Second page"]);
         var doc = (await Import.FileAsync(session, pdf, _ => { })).Single();
-        doc.Findings.Add(Pdfs.Over(doc, 0, "123-45-6789"));
+        doc.Findings = doc.Findings.Select(f => f with { Status = Decision.Approved }).ToList();
         var withheld = (await Import.FileAsync(session, Pdfs.Write(session.Root, "Memo.pdf", ["Memo"]), _ => { })).Single();
         withheld.Privilege = "Withhold in full";
         session.Matter.Exhibits.AddRange([doc, withheld]);

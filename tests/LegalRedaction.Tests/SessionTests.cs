@@ -8,7 +8,7 @@ public class SessionTests
         using var session = new Session();
         var pdf = Pdfs.Write(session.Root, "Witness.pdf", ["Record 123-45-6789", "Keep this visible"]);
         var doc = (await Import.FileAsync(session, pdf, _ => { })).Single();
-        doc.Findings.Add(Pdfs.Over(doc, 0, "123-45-6789") with { Treatment = Treatment.LastFour });
+        doc.Findings = doc.Findings.Select(f => f with { Status = Decision.Approved, Treatment = Treatment.LastFour }).ToList();
         doc.Findings.Add(new Finding(0, new Box(0.1, 0.5, 0.2, 0.1), "Manual box", "", Decision.Approved));
         session.Matter.Exhibits.Add(doc);
         session.Matter.Intake.Add(new IntakeRow("notes.txt", "Unsupported") { Exclusion = "Outside request" });

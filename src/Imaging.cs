@@ -68,7 +68,10 @@ static class Imaging
         var scale = Math.Min(1.0, Math.Min(OcrEngine.MaxImageDimension, target) / (double)Math.Max(image.Width, image.Height));
         var w = Math.Max(1, (int)(image.Width * scale));
         var h = Math.Max(1, (int)(image.Height * scale));
-        using var scaled = Flatten(image, new Size(w, h));
+        using var flat = Flatten(image, new Size(w, h));
+        // libgdiplus (System.Drawing under Mono) crashes turning a 24-bit bitmap, so the OCR copy
+        // is 32-bit.
+        using var scaled = new Bitmap(flat);
         // The upright image has its sides swapped, and ToBox needs its size. This must come after
         // Flatten, which takes the unrotated size.
         if (pageRotation is 90 or 270) (w, h) = (h, w);

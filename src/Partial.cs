@@ -70,10 +70,11 @@ internal static class Partial
                 }
             }
         }
-        var state = g.Save();
-        g.CompositingMode = CompositingMode.SourceCopy; g.InterpolationMode = InterpolationMode.NearestNeighbor; g.PixelOffsetMode = PixelOffsetMode.Half;
+        // The opaque patch is copied pixel for pixel; the settings are put back by hand, as libgdiplus's Restore does not.
+        var (interpolation, offset) = (g.InterpolationMode, g.PixelOffsetMode);
+        (g.InterpolationMode, g.PixelOffsetMode) = (InterpolationMode.NearestNeighbor, PixelOffsetMode.Half);
         g.DrawImage(patch, area, 0, 0, area.Width, area.Height, GraphicsUnit.Pixel);
-        g.Restore(state);
+        (g.InterpolationMode, g.PixelOffsetMode) = (interpolation, offset);
     }
 
     /// <summary>One approved finding burned into the page, as the export and the burn preview show it.</summary>

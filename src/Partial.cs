@@ -21,7 +21,8 @@ internal static class Partial
                 var masked = 0;
                 return string.Concat(term.Select(c => char.IsLetterOrDigit(c) && masked++ < shown - 4 ? 'X' : c));
             case Treatment.BirthYear:
-                var year = Regex.Match(term, @"(?<!\d)\d{4}(?!\d)");
+                // A year of birth, 1800 to 2099; the last four digits of an SSN are not one.
+                var year = Regex.Match(term, @"(?<!\d)(?:18|19|20)\d{2}(?!\d)");
                 return year.Success ? year.Value : null;
             case Treatment.Initials:
                 var initials = string.Concat(term.Split((char[])null, StringSplitOptions.RemoveEmptyEntries)

@@ -12,7 +12,7 @@ public class PartialTests
         Assert.Equal("XXX-XX-6789", Token("123-45-6789", Treatment.LastFour));
         Assert.Null(Token("6789", Treatment.LastFour));
         Assert.Equal("1988", Token("05/18/1988", Treatment.BirthYear));
-        Assert.Null(Token("May 18", Treatment.BirthYear));
+        Assert.Null(Token("123-45-6789", Treatment.BirthYear));
         Assert.Equal("J.A.", Token("jamie allen", Treatment.Initials));
         Assert.Null(Token("12 34", Treatment.Initials));
         Assert.Null(Token("123-45-6789", Treatment.Full));

@@ -2,6 +2,9 @@ using UglyToad.PdfPig.Core;
 using UglyToad.PdfPig.Fonts.Standard14Fonts;
 using UglyToad.PdfPig.Writer;
 
+// Mono 6.8 can bind the wrong image when two test classes first load the program's dependencies at once.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace LegalRedaction.Tests;
 
 /// <summary>Small text PDFs for the tests: one page per array of lines, 16 pt Helvetica from the top.</summary>

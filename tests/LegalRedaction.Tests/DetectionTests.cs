@@ -1,7 +1,3 @@
-using UglyToad.PdfPig.Core;
-using UglyToad.PdfPig.Fonts.Standard14Fonts;
-using UglyToad.PdfPig.Writer;
-
 namespace LegalRedaction.Tests;
 
 public class DetectionTests
@@ -60,21 +56,11 @@ public class DetectionTests
     [Fact]
     public async Task ImportFindsWatchlistTerms()
     {
-        string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".pdf");
-        using (var builder = new PdfDocumentBuilder())
-        {
-            var font = builder.AddStandard14Font(Standard14Font.Helvetica);
-            builder.AddPage(612, 792).AddText("Letter from Acme Holdings counsel", 14, new PdfPoint(60, 700), font);
-            File.WriteAllBytes(path, builder.Build());
-        }
         using var session = new Session();
         session.Matter.Watchlist = ["acme holdings"];
-        try
-        {
-            var doc = (await Import.FileAsync(session, path, _ => { })).Single();
-            Assert.Contains(doc.Findings, f => f.Category == "Watchlist" && f.Term == "Acme Holdings" && f.Status == Decision.Pending);
-        }
-        finally { File.Delete(path); }
+        var path = Pdfs.Write(session.Root, "Letter.pdf", ["Letter from Acme Holdings counsel"]);
+        var doc = (await Import.FileAsync(session, path, _ => { })).Single();
+        Assert.Contains(doc.Findings, f => f.Category == "Watchlist" && f.Term == "Acme Holdings" && f.Status == Decision.Pending);
     }
 
     [Fact]

@@ -146,7 +146,7 @@ sealed partial class Workbench : Form
         // matter and marks it dirty.
         preset.Items.AddRange([.. Detection.Presets.Keys]); preset.SelectedIndexChanged += (_, _) => { if (!updating && preset.SelectedItem is string value) { session.Matter.Preset = value; Mark(); } }; 
         card.Controls.Add(preset);
-        LinkLabel inspect = new() { Text = "Check what the other side sent you…", Dock = DockStyle.Fill, TextAlign = ContentAlignment.BottomLeft };
+        LinkLabel inspect = new() { Text = "Check what the other side sent you…", Dock = DockStyle.Fill, TextAlign = ContentAlignment.TopLeft };
         inspect.LinkClicked += (_, _) => Inspect();
         card.Controls.Add(inspect);
         welcome.Controls.Add(card);

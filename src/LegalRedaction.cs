@@ -41,9 +41,7 @@ internal static class PhotoReview
         {
             // The word needs a letter and a digit, and must be at least 1.8 times as wide as tall
             // in pixels.
-            // OCR may give a capital whose small form has its shape (c o s u v w x z) in lower case,
-            // as in "7KxR482"; those letters count as capitals.
-            if (Regex.IsMatch(Regex.Replace(w.Text, "[cosuvwxz]", m => m.Value.ToUpperInvariant()), "^(?=[A-Z0-9-]*[A-Z])(?=[A-Z0-9-]*\\d)[A-Z0-9]{2,5}-?[A-Z0-9]{2,4}$") && w.Box.W * input.Width >= w.Box.H * input.Height * 1.8)
+            if (Regex.IsMatch(w.Text, "^(?=[A-Z0-9-]*[A-Z])(?=[A-Z0-9-]*\\d)[A-Z0-9]{2,5}-?[A-Z0-9]{2,4}$") && w.Box.W * input.Width >= w.Box.H * input.Height * 1.8)
                 add(Box.FromEdges(w.Box.X - 0.008, w.Box.Y - 0.006, w.Box.X + w.Box.W + 0.008, w.Box.Y + w.Box.H + 0.006), "Possible license plate", w.Text);
             if (Regex.IsMatch(w.Text, "^(signature|signed|signatory)[:.]?$", RegexOptions.IgnoreCase))
             {

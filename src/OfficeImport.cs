@@ -20,7 +20,6 @@ internal static class OfficeImport
     internal static Task<Document> Read(string path) => Task.Run(() =>
     {
         var ext = Path.GetExtension(path).ToLowerInvariant();
-        if (ext is not (".docx" or ".xlsx")) throw new InvalidDataException("Unsupported Office file type.");
         using var zip = ZipFile.OpenRead(path);
         XDocument Part(string name) => zip.GetEntry(name) is { } entry ? XDocument.Load(entry.Open()) : null;
         if (ext == ".docx")

@@ -10,7 +10,7 @@ namespace Windows.Graphics.Imaging;
 
 public enum BitmapPixelFormat { Bgra8, Gray8 }
 
-public enum BitmapAlphaMode { Premultiplied, Straight, Ignore }
+public enum BitmapAlphaMode { Ignore }
 
 public struct BitmapBounds
 {
@@ -45,9 +45,6 @@ public sealed class SoftwareBitmap : IDisposable
 
     /// <summary>Always 32 bits per pixel; a Gray8 bitmap holds equal red, green and blue.</summary>
     internal Bitmap Image { get; }
-
-    public int PixelWidth => Image.Width;
-    public int PixelHeight => Image.Height;
 
     public static SoftwareBitmap Convert(SoftwareBitmap source, BitmapPixelFormat format)
     {

@@ -55,7 +55,6 @@ public sealed class OcrResult(IReadOnlyList<OcrLine> lines)
 public sealed class OcrLine(IReadOnlyList<OcrWord> words)
 {
     public IReadOnlyList<OcrWord> Words { get; } = words;
-    public string Text => string.Join(" ", Words.Select(w => w.Text));
 }
 
 public sealed class OcrWord(string text, Rect boundingRect)

@@ -77,7 +77,6 @@ public sealed class PdfPage : IDisposable
     /// pdftoppm paints on white paper, which is the background the program asks for.</summary>
     public Task RenderToStreamAsync(IRandomAccessStream output, PdfPageRenderOptions options) => Task.Run(() =>
     {
-        if (options.BitmapEncoderId != BitmapEncoder.BmpEncoderId) throw new NotSupportedException("Only the BMP encoder is available.");
         int width = (int)options.DestinationWidth, height = (int)options.DestinationHeight;
         // pdftoppm 22.12 garbles rotated pages with -scale-to-x/-y or unequal -rx/-ry, so it renders
         // at one resolution and the result is resized to the exact size.

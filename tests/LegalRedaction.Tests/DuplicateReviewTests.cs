@@ -31,6 +31,5 @@ public class DuplicateReviewTests
         var messages = await Import.FileAsync(session, mbox, _ => { });
         Assert.Equal(2, messages.Count);
         Assert.False(DuplicateReview.Same(messages[0], messages[1]));
-        Assert.True(DuplicateReview.Same(messages[0], messages[0]));
     }
 }

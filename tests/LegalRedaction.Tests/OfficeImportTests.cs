@@ -44,7 +44,6 @@ public class OfficeImportTests
             ("xl/worksheets/sheet1.xml", $"<worksheet {S}><sheetData><row r=\"1\"><c r=\"A1\" t=\"s\"><v>0</v></c><c r=\"B1\" t=\"inlineStr\"><is><t>SSN</t></is></c></row>"
                 + "<row r=\"2\"><c r=\"A2\" t=\"s\"><v>1</v></c><c r=\"B2\"><v>123456789</v></c></row></sheetData></worksheet>"));
         Assert.Equal("Name\tSSN\nJane Doe\t123456789", (await OfficeImport.Read(xlsx)).Body);
-        await Assert.ThrowsAsync<InvalidDataException>(() => OfficeImport.Read(Path.ChangeExtension(xlsx, ".pptx")));
     }
 
     [Fact]

@@ -114,5 +114,7 @@ namespace LegalRedaction
         public List<Exhibit> Exhibits { get; set; } = new();
         public List<string> Watchlist { get; set; } = new();
         public string Preset { get; set; } = "All categories";
+        /// <summary>Keys the audit log's digests of redacted terms; it is kept only in the saved matter.</summary>
+        public byte[] AuditKey { get; set; } = System.Security.Cryptography.RandomNumberGenerator.GetBytes(32);
     }
 }

@@ -248,17 +248,17 @@ namespace LegalRedaction
         {
             var text = new StringBuilder();
             var tokenizer = new MimeKit.Text.HtmlTokenizer(new StringReader(html)) { DecodeCharacterReferences = true };
-            var skipping = false;
+            var skipping = 0;
             while (tokenizer.ReadNextToken(out var token))
             {
                 if (token is MimeKit.Text.HtmlTagToken tag)
                 {
-                    // Start and end tags of style, script or head switch skipping on and off.
-                    if (tag.Name is "style" or "script" or "head") skipping = !tag.IsEndTag;
+                    // Start and end tags of style, script or head open and close a skipped part, which may nest.
+                    if (tag.Name is "style" or "script" or "head") skipping = Math.Max(0, skipping + (tag.IsEndTag ? -1 : 1));
                     // Both opening and closing block tags add a line break.
-                    if (!skipping && tag.Name is "br" or "p" or "div" or "tr" or "li") text.AppendLine();
+                    if (skipping == 0 && tag.Name is "br" or "p" or "div" or "tr" or "li") text.AppendLine();
                 }
-                else if (!skipping && token is MimeKit.Text.HtmlDataToken data) text.Append(data.Data);
+                else if (skipping == 0 && token is MimeKit.Text.HtmlDataToken data) text.Append(data.Data);
             }
             return text.ToString();
         }

@@ -113,7 +113,7 @@ internal static class Production
                 await Verify(path, binderPages);
                 outgoing.Add(path);
             }
-            WriteRecords(folder, rows, opt, options, license);
+            WriteRecords(folder, rows, opt, options, license, session.Matter.AuditKey);
             // DAT and OPT join the delivery list only when some exhibit was produced.
             if (options.LoadFiles && rows.Any(r => !r.Withheld))
                 outgoing.AddRange([Path.Combine(folder, "Production.dat"), Path.Combine(folder, "Production.opt")]);
@@ -165,24 +165,32 @@ internal static class Production
         var dpi = (float)(source.Width / widthPt);
         var band = Math.Max(20, (int)Math.Ceiling(24 * dpi));
         var image = new Bitmap(source.Width, source.Height + band, System.Drawing.Imaging.PixelFormat.Format24bppRgb);
-        using var graph = Graphics.FromImage(image);
-        graph.Clear(Color.White);
-        graph.DrawImageUnscaled(source, 0, 0);
-        foreach (var f in findings)
+        try
         {
-            // One invalid approved box aborts the whole export.
-            if (!f.Box.Valid) throw new InvalidDataException("Invalid approved redaction.");
-            LegalRedaction.Partial.Paint(graph, source, f.Box.Pixels(source.Width, source.Height), f, findings);
+            using var graph = Graphics.FromImage(image);
+            graph.Clear(Color.White);
+            graph.DrawImageUnscaled(source, 0, 0);
+            foreach (var f in findings)
+            {
+                // One invalid approved box aborts the whole export.
+                if (!f.Box.Valid) throw new InvalidDataException("Invalid approved redaction.");
+                LegalRedaction.Partial.Paint(graph, source, f.Box.Pixels(source.Width, source.Height), f, findings);
+            }
+            var label = evaluation ? EvaluationMark + "    |    " + bates : bates;
+            var size = Math.Max(1, 9 * dpi);
+            using var labelFont = new Font("Segoe UI", size, FontStyle.Bold, GraphicsUnit.Pixel);
+            var fit = graph.MeasureString(label, labelFont);
+            // The label shrinks to fit 95% of the page width and never grows past 9 pt.
+            using var font = new Font("Segoe UI", Math.Max(1, size * Math.Min(1, source.Width * .95f / fit.Width)), FontStyle.Bold, GraphicsUnit.Pixel);
+            using var format = new StringFormat { Alignment = StringAlignment.Far, LineAlignment = StringAlignment.Center, FormatFlags = StringFormatFlags.NoWrap };
+            graph.DrawString(label, font, Brushes.Black, new RectangleF(0, source.Height, source.Width * .985f, band), format);
+            return image;
         }
-        var label = evaluation ? EvaluationMark + "    |    " + bates : bates;
-        var size = Math.Max(1, 9 * dpi);
-        using var labelFont = new Font("Segoe UI", size, FontStyle.Bold, GraphicsUnit.Pixel);
-        var fit = graph.MeasureString(label, labelFont);
-        // The label shrinks to fit 95% of the page width and never grows past 9 pt.
-        using var font = new Font("Segoe UI", Math.Max(1, size * Math.Min(1, source.Width * .95f / fit.Width)), FontStyle.Bold, GraphicsUnit.Pixel);
-        using var format = new StringFormat { Alignment = StringAlignment.Far, LineAlignment = StringAlignment.Center, FormatFlags = StringFormatFlags.NoWrap };
-        graph.DrawString(label, font, Brushes.Black, new RectangleF(0, source.Height, source.Width * .985f, band), format);
-        return image;
+        catch
+        {
+            image.Dispose();
+            throw;
+        }
     }
 
     /// <summary>
@@ -289,7 +297,7 @@ internal static class Production
         return rect.Width > 0 && rect.Height > 0;
     }
 
-    private static void WriteRecords(string folder, List<Row> rows, List<string> opt, ExportOptions options, License.Payload? license)
+    private static void WriteRecords(string folder, List<Row> rows, List<string> opt, ExportOptions options, License.Payload? license, byte[] auditKey)
     {
         // Quotes are doubled inside quoted fields.
         string Csv(string s) => "\"" + s.Replace("\"", "\"\"") + "\"";
@@ -313,7 +321,7 @@ internal static class Production
             File.WriteAllLines(Path.Combine(folder, "Production.dat"), dat, System.Text.Encoding.UTF8);
             File.WriteAllLines(Path.Combine(folder, "Production.opt"), opt, System.Text.Encoding.UTF8);
         }
-        // Redacted terms appear only as SHA-256 digests, never in plain text.
+        // Redacted terms appear only as HMAC-SHA256 digests keyed with the matter's own key, never in plain text.
         var record = new
         {
             ExportedUtc = DateTimeOffset.UtcNow,
@@ -342,7 +350,7 @@ internal static class Production
                     f.Status,
                     f.ReasonLabel,
                     f.Treatment,
-                    Sha256 = Sha256Hex(f.Term)
+                    Sha256 = Sha256Hex(f.Term, auditKey)
                 })
             })
         };
@@ -375,5 +383,5 @@ internal static class Production
     /// line with intact fields.
     /// </summary>
     internal static string DatLine(params string[] values) => string.Join(DatSeparator, values.Select(v => DatQualifier + v.Replace(DatQualifier, " ").Replace(DatSeparator, ' ').ReplaceLineEndings(" ") + DatQualifier));
-    internal static string Sha256Hex(string v) => Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(v)));
+    internal static string Sha256Hex(string v, byte[] key) => Convert.ToHexString(System.Security.Cryptography.CryptographicOperations.HmacData(System.Security.Cryptography.HashAlgorithmName.SHA256, key, System.Text.Encoding.UTF8.GetBytes(v)));
 }

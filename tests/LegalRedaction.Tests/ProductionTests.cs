@@ -28,6 +28,10 @@ public class ProductionTests
             Assert.True(binder.GetPage(1).Text.Contains("Witness") && !binder.GetPage(1).Text.Contains("6789"));
         using (var certificate = PdfDocument.Open(Path.Combine(output, "Audit_Certificate.pdf")))
             Assert.Contains(Production.EvaluationMark, certificate.GetPage(1).Text);
+        // The audit log keys its digests, so a short redacted number can't be found by hashing candidates.
+        var audit = File.ReadAllText(Path.Combine(output, "Audit_Log_SHA256.json"));
+        Assert.DoesNotContain(Session.Hash(new MemoryStream(System.Text.Encoding.UTF8.GetBytes(doc.Findings[0].Term))), audit);
+        Assert.Contains(Production.Sha256Hex(doc.Findings[0].Term, session.Matter.AuditKey), audit);
 
         var reference = session.Matter.Delivery!;
         var outgoing = Path.Combine(output, "Outgoing");

@@ -6,7 +6,6 @@ using UglyToad.PdfPig.Content;
 using UglyToad.PdfPig.Core;
 using UglyToad.PdfPig.Fonts.Standard14Fonts;
 using UglyToad.PdfPig.Writer;
-using FileDocument = System.IO.File;
 
 namespace LegalRedaction;
 
@@ -26,7 +25,7 @@ internal static class SelfTest
             // Word/DOCX extraction and native intake
             string office = Path.Combine(root, "ReviewFixture.docx");
             using (Stream source = typeof(SelfTest).Assembly.GetManifestResourceStream("LegalRedaction.ReviewFixture.docx")!)
-            using (FileStream output = FileDocument.Create(office)) source.CopyTo(output);
+            using (FileStream output = File.Create(office)) source.CopyTo(output);
             OfficeImport.Document documentText = await OfficeImport.Read(office);
             // Hidden Word text must be dropped while visible text is kept.
             Check(documentText.Body.Contains("Visible testimony") && !documentText.Body.Contains("Unpublished"),
@@ -48,7 +47,7 @@ internal static class SelfTest
                     page.AddText("Record 123-45-6789", 16, new PdfPoint(52, 629), headline);
                     page.AddText("Keep this paragraph visible.", 13, new PdfPoint(52, 590), headline);
                 }
-                FileDocument.WriteAllBytes(input, author.Build());
+                File.WriteAllBytes(input, author.Build());
             }
             // The hash is taken before any import so the final check can prove the source file was
             // never written.
@@ -85,7 +84,7 @@ internal static class SelfTest
             // The embedded test image proves native photo processing.
             string imagePath = Path.Combine(root, "Photo.jpg");
             using (Stream image = typeof(SelfTest).Assembly.GetManifestResourceStream("LegalRedaction.Photo.jpg")!)
-            using (FileStream output = FileDocument.Create(imagePath)) image.CopyTo(output);
+            using (FileStream output = File.Create(imagePath)) image.CopyTo(output);
             Exhibit photo = (await Import.FileAsync(session, imagePath, _ => { })).Single();
             Check(photo.Findings.Any(f => f.PhotoBlur && f.Category == "Face"), "On-device face detection");
             Check(photo.Findings.Any(f => f.PhotoBlur && f.Category == "Possible license plate"), "Photo plate proposal");
@@ -114,13 +113,13 @@ internal static class SelfTest
             session.Matter.Exhibits.Add(scanned);
 
             string eml = Path.Combine(root, "Message.eml");
-            FileDocument.WriteAllText(eml, "From: Counsel <counsel@example.org>\r\n" +
+            File.WriteAllText(eml, "From: Counsel <counsel@example.org>\r\n" +
                 "To: Team <team@example.org>\r\nSubject: Review packet\r\nMIME-Version: 1.0\r\n" +
                 "Content-Type: multipart/mixed; boundary=xxyy\r\n\r\n--xxyy\r\n" +
                 "Content-Type: text/plain\r\n\r\nExhibit attached.\r\n--xxyy\r\n" +
                 "Content-Type: application/pdf\r\nContent-Disposition: attachment; filename=Record.pdf\r\n" +
                 "Content-Transfer-Encoding: base64\r\n\r\n" +
-                Convert.ToBase64String(FileDocument.ReadAllBytes(input)) + "\r\n--xxyy--\r\n");
+                Convert.ToBase64String(File.ReadAllBytes(input)) + "\r\n--xxyy--\r\n");
             List<Exhibit> emailExhibits = await Import.FileAsync(session, eml, _ => { });
             // The message comes first and the attachment's Family points to its Id.
             Check(emailExhibits.Count == 2 && emailExhibits[0].Id == emailExhibits[1].Family,
@@ -175,13 +174,13 @@ internal static class SelfTest
                     System.IO.Compression.CompressionLevel.Fastest, true);
                 Check(!reference.Check(wrapped, [originalHash]).Any(), "Clean outgoing ZIP with wrapper");
                 // The copy has a new name, so the original must be recognised by its hash alone.
-                FileDocument.Copy(input, Path.Combine(outgoing, "renamed.bin"));
+                File.Copy(input, Path.Combine(outgoing, "renamed.bin"));
                 // Reference names use '/' separators and are converted to the local separator.
                 // This needs at least two reference files: the first gets changed, the second goes
                 // missing.
-                FileDocument.AppendAllText(Path.Combine(outgoing,
+                File.AppendAllText(Path.Combine(outgoing,
                     reference.Files[0].Name.Replace('/', Path.DirectorySeparatorChar)), "change");
-                FileDocument.Delete(Path.Combine(outgoing,
+                File.Delete(Path.Combine(outgoing,
                     reference.Files[1].Name.Replace('/', Path.DirectorySeparatorChar)));
                 List<string> issues = reference.Check(outgoing, [originalHash]);
                 Check(issues.Any(s => s.StartsWith("Changed"))
@@ -192,7 +191,7 @@ internal static class SelfTest
                 using (var restored = Session.Open(saved))
                     Check(restored.Matter.Delivery?.Files.Count == reference.Files.Count, "Delivery reference persists");
                 string pdfOutput = Path.Combine(output, "Redacted_Production", "TEST000041.pdf");
-                Check(System.IO.File.Exists(pdfOutput) && System.IO.File.Exists(
+                Check(File.Exists(pdfOutput) && File.Exists(
                     Path.Combine(output, "Redacted_Production", "TEST000043.pdf")), "Bates sequence");
                 // Only the two responsive exhibits are written. The native one takes TEST000041–42
                 // and the scan TEST000043, the withheld email family produces no file, and the
@@ -200,11 +199,11 @@ internal static class SelfTest
                 Check(Directory.GetFiles(Path.GetDirectoryName(pdfOutput)!).Length == 2
                     && File.ReadAllLines(Path.Combine(output, "Production.opt")).Length == 3,
                     "Withheld exhibits and load files");
-                // This holds the audit log text. It must never contain the raw SSN or email, but
-                // must record the output PDF's digest.
-                string hash = File.ReadAllText(Path.Combine(output, "Audit_Log_SHA256.json"));
-                Check(!hash.Contains("123-45-6789") && !hash.Contains("review@example.org")
-                    && hash.Contains(Session.HashFile(pdfOutput)), "Audit privacy and output digest");
+                // The audit log must never contain the raw SSN or email, but must record the output
+                // PDF's digest.
+                string auditLog = File.ReadAllText(Path.Combine(output, "Audit_Log_SHA256.json"));
+                Check(!auditLog.Contains("123-45-6789") && !auditLog.Contains("review@example.org")
+                    && auditLog.Contains(Session.HashFile(pdfOutput)), "Audit privacy and output digest");
 
                 using var outputPdf = PdfDocument.Open(pdfOutput);
                 // The first produced page must carry no text layer and no author.
@@ -223,7 +222,7 @@ internal static class SelfTest
 
                 string geometryPath = Path.Combine(root, "Geometry.pdf");
                 using (Stream source = typeof(SelfTest).Assembly.GetManifestResourceStream("LegalRedaction.Fixtures.Geometry.pdf")!)
-                using (FileStream target = FileDocument.Create(geometryPath)) source.CopyTo(target);
+                using (FileStream target = File.Create(geometryPath)) source.CopyTo(target);
                 using (var geometrySession = new Session())
                 {
                     imported = await Import.FileAsync(geometrySession, geometryPath, _ => { });
@@ -248,8 +247,8 @@ internal static class SelfTest
 
                         // Only the page-0 occurrence is dismissed. The rest stay approved, so the
                         // check below proves one dismissal does not spread to equal terms.
-                        Finding second = geometry.Findings.First(f => f.Page == 0 && f.Term == "123-45-6789");
-                        DuplicateReview.Put(geometry, second, second with { Status = Decision.Dismissed });
+                        Finding kept = geometry.Findings.First(f => f.Page == 0 && f.Term == "123-45-6789");
+                        DuplicateReview.Put(geometry, kept, kept with { Status = Decision.Dismissed });
                         string revised = await Production.Export(geometrySession, root,
                             new ExportOptions("KEEP", 1, false, true, true), _ => { });
                         using var revisedPdf = PdfDocument.Open(Path.Combine(revised, "Merged_Binder.pdf"));
@@ -260,10 +259,10 @@ internal static class SelfTest
                             "Keeping one occurrence visible in a searchable export leaves other occurrences redacted");
                     }
                 }
-                // Existing sample detection
+                // Sample exhibit detection
                 string sample = Path.Combine(root, "Sample.pdf");
                 using (Stream source = typeof(SelfTest).Assembly.GetManifestResourceStream("LegalRedaction.Fixtures.Sample.pdf")!)
-                using (FileStream target = FileDocument.Create(sample)) source.CopyTo(target);
+                using (FileStream target = File.Create(sample)) source.CopyTo(target);
                 Exhibit detected = (await Import.FileAsync(session, sample, _ => { })).Single();
                 string[] required = ["Phone", "Privilege", "SSN", "Email", "Signature"];
                 foreach (string category in required)
@@ -285,7 +284,7 @@ internal static class SelfTest
         string pdfPath = Path.Combine(root, "EmployerIdNotice.pdf");
         using (Stream? source = typeof(SelfTest).Assembly.GetManifestResourceStream(
             "LegalRedaction.EmployerIdNotice.pdf"))
-        using (FileStream output = FileDocument.Create(pdfPath))
+        using (FileStream output = File.Create(pdfPath))
             source!.CopyTo(output);
         Exhibit pdf = (await Import.FileAsync(session, pdfPath, _ => { })).Single();
         // The first page's rendered raster is imported as an image, so the same expectations cover
@@ -323,7 +322,7 @@ internal static class SelfTest
         string path = Path.Combine(root, "ScannedNameFields.pdf");
         using (Stream? source = typeof(SelfTest).Assembly.GetManifestResourceStream(
             "LegalRedaction.ScannedNameFields.pdf"))
-        using (FileStream output = FileDocument.Create(path))
+        using (FileStream output = File.Create(path))
             source!.CopyTo(output);
         Exhibit scanned = (await Import.FileAsync(session, path, _ => { })).Single();
         List<Finding> names = scanned.Findings.Where(f => f.Category == "Person name").ToList();

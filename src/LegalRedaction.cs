@@ -48,19 +48,19 @@ internal static class PhotoReview
                 // A strip 0.32 of the page wide, covering the 0.065 of page height just above the
                 // label.
                 var zone = Box.FromEdges(w.Box.X, w.Box.Y - 0.065, w.Box.X + 0.32, w.Box.Y).Pixels(input.Width, input.Height);
-                // right starts at the zone's right edge and tracks the smallest dark x; left
-                // tracks the largest. Top and bottom start inverted the same way.
-                int right = zone.Right, left = zone.Left, top = zone.Bottom, bottom = zone.Top, count = 0;
+                // Each edge starts at the far side of the zone and moves to the outermost dark
+                // pixel: left and top track the smallest x and y, right and bottom the largest.
+                int left = zone.Right, right = zone.Left, top = zone.Bottom, bottom = zone.Top, count = 0;
                 for (int y = zone.Top; y < zone.Bottom; y += 2) for (int x = zone.Left; x < zone.Right; x += 2)
                 {
                     var pixel = input.GetPixel(x, y);
                     // A channel sum of 360 or less means an average of 120 or below per channel.
-                    if (pixel.R + pixel.G + pixel.B <= 360) { count++; right = Math.Min(right, x); left = Math.Max(left, x); top = Math.Min(top, y); bottom = Math.Max(bottom, y); }
+                    if (pixel.R + pixel.G + pixel.B <= 360) { count++; left = Math.Min(left, x); right = Math.Max(right, x); top = Math.Min(top, y); bottom = Math.Max(bottom, y); }
                 }
                 // count is in sampled pixels, since every second row and column is checked. Width
                 // must exceed 25 px and height 6 px.
-                if (count > 24 && left - right > 25 && bottom - top > 6)
-                    add(Box.FromEdges((right - 4d) / input.Width, (top - 4d) / input.Height, (left + 5d) / input.Width, (bottom + 5d) / input.Height), "Possible handwritten signature", "");
+                if (count > 24 && right - left > 25 && bottom - top > 6)
+                    add(Box.FromEdges((left - 4d) / input.Width, (top - 4d) / input.Height, (right + 5d) / input.Width, (bottom + 5d) / input.Height), "Possible handwritten signature", "");
             }
         }
         return hits;

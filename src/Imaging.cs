@@ -46,7 +46,7 @@ static class Imaging
     {
         // A 24-bit format has no alpha, and clearing to white keeps transparent areas from reading
         // as black.
-        var flat = new Bitmap(size.Width, size.Height, global::System.Drawing.Imaging.PixelFormat.Format24bppRgb);
+        var flat = new Bitmap(size.Width, size.Height, PixelFormat.Format24bppRgb);
         using var graphics = Graphics.FromImage(flat);
         graphics.Clear(Color.White);
         graphics.InterpolationMode = InterpolationMode.HighQualityBicubic;
@@ -83,10 +83,10 @@ static class Imaging
             case 180: scaled.RotateFlip(RotateFlipType.Rotate180FlipNone); break;
             case 270: scaled.RotateFlip(RotateFlipType.Rotate90FlipNone); break;
         }
-        using var pngStream = new MemoryStream();
-        scaled.Save(pngStream, ImageFormat.Bmp);
-        pngStream.Position = 0;
-        using var stream = pngStream.AsRandomAccessStream();
+        using var bmpStream = new MemoryStream();
+        scaled.Save(bmpStream, ImageFormat.Bmp);
+        bmpStream.Position = 0;
+        using var stream = bmpStream.AsRandomAccessStream();
         var decoder = await BitmapDecoder.CreateAsync(stream);
         using var bitmap = await decoder.GetSoftwareBitmapAsync(BitmapPixelFormat.Bgra8, BitmapAlphaMode.Ignore);
         var result = await engine.RecognizeAsync(bitmap);
@@ -96,7 +96,7 @@ static class Imaging
         // centre to undo the text angle, the result is padded by 3 pixels per side and turned into the displayed frame.
         Box ToBox(Windows.Foundation.Rect rect)
         {
-            var corners = new[] { (rect.Left, (double)rect.Top), (rect.Right, (double)rect.Top), (rect.Left, (double)rect.Bottom), (rect.Right, (double)rect.Bottom) }
+            var corners = new[] { (rect.Left, rect.Top), (rect.Right, rect.Top), (rect.Left, rect.Bottom), (rect.Right, rect.Bottom) }
                 .Select(p => (((p.Item1 - w / 2.0) * Math.Cos(angle) - (p.Item2 - h / 2.0) * Math.Sin(angle) + w / 2.0) / w,
                               ((p.Item1 - w / 2.0) * Math.Sin(angle) + (p.Item2 - h / 2.0) * Math.Cos(angle) + h / 2.0) / h)).ToList();
             // Three pixels become a unit margin, so with w = 2000 that is 0.0015 on each side.
@@ -145,18 +145,18 @@ static class Imaging
         foreach (var group in parts.GroupBy(w => w.deg))
         {
             // Within a group all words share orientation, so can be grouped like horizontal text.
-            var line = new List<List<Word>>();
+            var groupLines = new List<List<Word>>();
             foreach (var part in group.Select(v => v.w with { Box = v.w.Box.Turn(-group.Key) })
                                       .OrderBy(v => v.Box.Y + v.Box.H / 2))
             {
-                var last = line.LastOrDefault();
+                var last = groupLines.LastOrDefault();
                 // A word starts a new line when its centre is more than 0.52 of the smaller height
                 // away from the line's first word, not its latest one. For example, heights 0.010
                 // and 0.012 allow a gap of 0.0052.
-                if (last == null || Math.Abs(part.Box.Y + part.Box.H / 2 - last[0].Box.Y - last[0].Box.H / 2) > Math.Min(part.Box.H, last[0].Box.H) * 0.52) line.Add([part]);
+                if (last == null || Math.Abs(part.Box.Y + part.Box.H / 2 - last[0].Box.Y - last[0].Box.H / 2) > Math.Min(part.Box.H, last[0].Box.H) * 0.52) groupLines.Add([part]);
                 else last.Add(part);
             }
-            lines.AddRange(line.Select(l => l.OrderBy(w => w.Box.X).Select(w => w with { Box = w.Box.Turn(group.Key) }).ToList()));
+            lines.AddRange(groupLines.Select(l => l.OrderBy(w => w.Box.X).Select(w => w with { Box = w.Box.Turn(group.Key) }).ToList()));
         }
         return lines;
     }

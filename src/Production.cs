@@ -160,10 +160,10 @@ internal static class Production
 
     internal static Bitmap Burn(Bitmap source, IEnumerable<Finding> findings, double widthPt, string bates, bool evaluation)
     {
-        // This is pixels per point, not per inch. Example: 2550 px over 612 pt is about 4.17,
-        // which gives a band of ceil(24 × 4.17) = 101 px, never fewer than 20.
-        var dpi = (float)(source.Width / widthPt);
-        var band = Math.Max(20, (int)Math.Ceiling(24 * dpi));
+        // Example: 2550 px over 612 pt is about 4.17 pixels per point, which gives a band of
+        // ceil(24 × 4.17) = 101 px, never fewer than 20.
+        var pixelsPerPoint = (float)(source.Width / widthPt);
+        var band = Math.Max(20, (int)Math.Ceiling(24 * pixelsPerPoint));
         var image = new Bitmap(source.Width, source.Height + band, System.Drawing.Imaging.PixelFormat.Format24bppRgb);
         try
         {
@@ -174,10 +174,10 @@ internal static class Production
             {
                 // One invalid approved box aborts the whole export.
                 if (!f.Box.Valid) throw new InvalidDataException("Invalid approved redaction.");
-                LegalRedaction.Partial.Paint(graph, source, f.Box.Pixels(source.Width, source.Height), f, findings);
+                Partial.Paint(graph, source, f.Box.Pixels(source.Width, source.Height), f, findings);
             }
             var label = evaluation ? EvaluationMark + "    |    " + bates : bates;
-            var size = Math.Max(1, 9 * dpi);
+            var size = Math.Max(1, 9 * pixelsPerPoint);
             using var labelFont = new Font("Segoe UI", size, FontStyle.Bold, GraphicsUnit.Pixel);
             var fit = graph.MeasureString(label, labelFont);
             // The label shrinks to fit 95% of the page width and never grows past 9 pt.
@@ -227,7 +227,7 @@ internal static class Production
             // content part only. Example: 3300 content pixels of 3400 total, rendered 1700 high,
             // gives 1650.
             var imageHeight = (int)Math.Round(image.Height * (double)stamp.ContentPixels / stamp.TotalPixels);
-            var visible = approved.Where(f => LegalRedaction.Partial.VisibleToken(f, approved) != null).ToList();
+            var visible = approved.Where(f => Partial.VisibleToken(f, approved) != null).ToList();
             if (visible.Count > 0)
             {
                 if (!parsed.GetImages().Single().TryGetPng(out var png)) throw new InvalidDataException("Cannot verify the partial redaction raster.");
@@ -238,7 +238,7 @@ internal static class Production
                     var area = finding.Box.Pixels(sourceRaster.Width, stamp.ContentPixels);
                     using var expectedPatch = new Bitmap(area.Width, area.Height, System.Drawing.Imaging.PixelFormat.Format24bppRgb);
                     using (var patchGraph = Graphics.FromImage(expectedPatch))
-                        LegalRedaction.Partial.Draw(patchGraph, new(0, 0, expectedPatch.Width, expectedPatch.Height), LegalRedaction.Partial.VisibleToken(finding, approved));
+                        Partial.Draw(patchGraph, new(0, 0, expectedPatch.Width, expectedPatch.Height), Partial.VisibleToken(finding, approved));
                     var hasExtract = false;
                     for (var y = 0; y < expectedPatch.Height; y++)
                         for (var x = 0; x < expectedPatch.Width; x++)
@@ -256,8 +256,7 @@ internal static class Production
             }
             foreach (var finding in approved.Except(visible))
             {
-                var box = finding.Box;
-                var area = box.Pixels(image.Width, imageHeight);
+                var area = finding.Box.Pixels(image.Width, imageHeight);
                 if (!BlackInside(image, area)) throw new InvalidDataException($"Verification found an unburned region on page {i + 1}.");
             }
             var ocrTargets = approved.Where(f => f.Term.Length >= 4).ToList();
@@ -336,9 +335,9 @@ internal static class Production
                 r.Doc.Family,
                 SourceSha256 = r.Doc.SourceHash,
                 r.Doc.Privilege,
-                Begin = r.Begin,
-                End = r.End,
-                File = r.File,
+                r.Begin,
+                r.End,
+                r.File,
                 Sha256 = r.Hash,
                 r.Withheld,
                 Produced = !r.Withheld,

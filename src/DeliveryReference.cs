@@ -116,9 +116,9 @@ public record DeliveryReference(string Production, List<DeliveryFile> Files)
                 // The high 16 bits hold a Unix mode; only no type (0), directory (0x4000) or
                 // regular file (0x8000) pass, so links and devices are rejected.
                 var externalType = entry.ExternalAttributes >> 16 & 0xF000;
-                // 0x400 is the Windows reparse-point attribute. Names are compared ignoring case,
-                // so entries that differ only by case count as duplicates.
-                if (entry.IsEncrypted || raw.Any(p => p is "" or "." or "..") || name.Contains('\\') || name.Contains(':') || (externalType is not (0 or 0x4000 or 0x8000)) || (entry.ExternalAttributes & 0x400) != 0 || !names.Add(name.TrimEnd('/')))
+                // The low bits hold Windows attributes, where a reparse point is a link. Names are
+                // compared ignoring case, so entries that differ only by case count as duplicates.
+                if (entry.IsEncrypted || raw.Any(p => p is "" or "." or "..") || name.Contains('\\') || name.Contains(':') || (externalType is not (0 or 0x4000 or 0x8000)) || (entry.ExternalAttributes & (int)FileAttributes.ReparsePoint) != 0 || !names.Add(name.TrimEnd('/')))
                 {
                     issues.Add($"Unsafe or duplicate ZIP entry · {name}");
                     continue;

@@ -64,7 +64,7 @@ internal static class LabeledFindings {
     /// <summary>
     /// The value is nine digits, or 2-3-4 groups joined by dashes or spaces.
     /// </summary>
-    static readonly Regex Number = new(@"(?i)\bD[\p{Zs}\t‐‑‒–−-]*U[\p{Zs}\t‐‑‒–−-]*N[\p{Zs}\t‐‑‒–−-]*S(?:®)?(?:[\p{Zs}\t]+(?:number|no\.?|ID)\b\.?)?(?![\p{L}\p{N}_])[\p{Zs}\t:：#=‐‑‒–—-]*(?<value>[0-9]{9}|[0-9]{2}[-‐‑‒–− ]+[0-9]{3}[-‐‑‒–− ]+[0-9]{4})(?![\p{L}\p{N}_]|[-‐‑‒–−][0-9])");
+    static readonly Regex DunsNumber = new(@"(?i)\bD[\p{Zs}\t‐‑‒–−-]*U[\p{Zs}\t‐‑‒–−-]*N[\p{Zs}\t‐‑‒–−-]*S(?:®)?(?:[\p{Zs}\t]+(?:number|no\.?|ID)\b\.?)?(?![\p{L}\p{N}_])[\p{Zs}\t:：#=‐‑‒–—-]*(?<value>[0-9]{9}|[0-9]{2}[-‐‑‒–− ]+[0-9]{3}[-‐‑‒–− ]+[0-9]{4})(?![\p{L}\p{N}_]|[-‐‑‒–−][0-9])");
     /// <summary>
     /// This needs two to six words, while NameField accepts one.
     /// </summary>
@@ -94,7 +94,7 @@ internal static class LabeledFindings {
             var hits = new List<Finding>();
             foreach (var row in rows.Select(r => r.OrderBy(w => w.Box.X).ToList())) {
                 if (ein) hits.AddRange(Match(row, EmployerNumber, Ein, pn, sheet.Rotation));
-                if (duns) hits.AddRange(Match(row, Number, Duns, pn, sheet.Rotation));
+                if (duns) hits.AddRange(Match(row, DunsNumber, Duns, pn, sheet.Rotation));
                 if (names) { hits.AddRange(Match(row, Name, Person, pn, sheet.Rotation)); hits.AddRange(Match(row, NameField, Person, pn, sheet.Rotation)); }
             }
             // Lines remain the fallback when the rows were not coherent enough to classify.
@@ -103,7 +103,7 @@ internal static class LabeledFindings {
                 // origin within 0.002 on both axes.
                 void Add(IEnumerable<Finding> candidates) { foreach (var hit in candidates) if (!hits.Any(f => f.Category == hit.Category && f.Term == hit.Term && Math.Abs(f.Box.X - hit.Box.X) < 0.002 && Math.Abs(f.Box.Y - hit.Box.Y) < 0.002)) hits.Add(hit); }
                 if (ein) Add(Match(row, EmployerNumber, Ein, pn, 0));
-                if (duns) Add(Match(row, Number, Duns, pn, 0));
+                if (duns) Add(Match(row, DunsNumber, Duns, pn, 0));
                 if (names) { Add(Match(row, Name, Person, pn, 0)); Add(Match(row, NameField, Person, pn, 0)); }
             }
             foreach (var hit in hits) yield return hit;
